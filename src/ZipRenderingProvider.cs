@@ -43,6 +43,8 @@ namespace ZipRenderer
 
         public ZipRenderingProvider()
         {
+            // DotNetZip needs the IBM437 code page, which .NET has only through this provider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             this.csvRenderer = new CsvReport();
             this.excelRenderer = new ExcelRenderer();
             this.pdfRenderer = new PdfReport();
