@@ -22,10 +22,11 @@ for (int i = 0; i < args.Length; i++)
         config = args[++i];
     else if (args[i] == "--resource")
         resource = true;
-    else if (args[i].StartsWith("rs:") && args[i].Contains('='))
-        reportServerParameters[args[i][3..args[i].IndexOf('=')]] = args[i][(args[i].IndexOf('=') + 1)..];
-    else if (args[i].StartsWith("rc:") && args[i].Contains('='))
-        deviceInfo[args[i][3..args[i].IndexOf('=')]] = args[i][(args[i].IndexOf('=') + 1)..];
+    else if ((args[i].StartsWith("rs:") || args[i].StartsWith("rc:")) && args[i].Contains('='))
+    {
+        int equals = args[i].IndexOf('=');
+        (args[i].StartsWith("rs:") ? reportServerParameters : deviceInfo)[args[i][3..equals]] = args[i][(equals + 1)..];
+    }
     else
         positional.Add(args[i]);
 }
