@@ -120,7 +120,7 @@ namespace ZipRenderer
       string __ViewerWebControlUrl = "http://"+"localhost:80/Reports"+"/Reserved.ReportViewerWebControl.axd"; 
       // LCIDs are formatted with the invariant culture so the digits are never localized; en-US,
       // for example, gives Culture=1033. ControlID is deliberately sent empty.
-      string __reportExecOnDemandUrl = __ViewerWebControlUrl + "?ExecutionID=" + reportServerParameters["SessionID"]+"&FileName=" + report.Name +"&ControlID=" + "&Culture=" + System.Globalization.CultureInfo.CurrentCulture.LCID.ToString(System.Globalization.CultureInfo.InvariantCulture) + "&CultureOverrides=False" + "&UICulture=" + System.Globalization.CultureInfo.CurrentUICulture.LCID.ToString(System.Globalization.CultureInfo.InvariantCulture) + "&UICultureOverrides=False" + "&OpType=Export" + "&ContentDisposition=OnlyHtmlInline" + "&Format=" + this.Format;
+      string __reportExecOnDemandUrl = __ViewerWebControlUrl + "?ExecutionID=" + reportServerParameters["SessionID"]+"&FileName=" + Uri.EscapeDataString(report.Name) +"&ControlID=" + "&Culture=" + System.Globalization.CultureInfo.CurrentCulture.LCID.ToString(System.Globalization.CultureInfo.InvariantCulture) + "&CultureOverrides=False" + "&UICulture=" + System.Globalization.CultureInfo.CurrentUICulture.LCID.ToString(System.Globalization.CultureInfo.InvariantCulture) + "&UICultureOverrides=False" + "&OpType=Export" + "&ContentDisposition=OnlyHtmlInline" + "&Format=" + this.Format;
       byte[]  buffer = new byte[32768];
       HttpWebRequest request = (HttpWebRequest)System.Net.WebRequest.Create(__reportExecOnDemandUrl);
       // Sends the process identity's credentials so the local handler can authenticate the

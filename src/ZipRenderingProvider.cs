@@ -85,11 +85,11 @@ namespace ZipRenderer
                 throw new ConfigurationErrorsException("Missing <ZippedReportFormat> configuration entry in <DeviceInfo>");
             }
             String fileExtension = (String)deviceInfo["ZippedReportExtension"];
-            // Report name, session id and format are concatenated without URL encoding, so
-            // characters such as '&' or spaces in them change the query.
-            String uri = "http://localhost/Reports/Reserved.ReportViewerWebControl.axd" + "?ReportSession=" + reportServerParameters["SessionID"] + "&FileName=" + report.Name + "&ControlId=" + Guid.Empty +
+            // Report name, session id and format are URL-encoded, so characters such as '&' or
+            // spaces in them can't change the query.
+            String uri = "http://localhost/Reports/Reserved.ReportViewerWebControl.axd" + "?ReportSession=" + Uri.EscapeDataString(reportServerParameters["SessionID"]) + "&FileName=" + Uri.EscapeDataString(report.Name) + "&ControlId=" + Guid.Empty +
             "&Culture=" + CultureInfo.CurrentCulture.LCID.ToString(CultureInfo.InvariantCulture) + "&UICulture=" + CultureInfo.CurrentUICulture.LCID.ToString(CultureInfo.InvariantCulture) + "&ReportStack=1" +
-            "&OpType=Export" + "&ContentDisposition=OnlyHtmlInline" + "&Format=" + zippedReportFormat;
+            "&OpType=Export" + "&ContentDisposition=OnlyHtmlInline" + "&Format=" + Uri.EscapeDataString(zippedReportFormat);
             byte[] buffer = new byte[32768];
             HttpWebRequest r = (HttpWebRequest)WebRequest.Create(uri);
             // Runs the export request under the process identity's default credentials.
@@ -146,8 +146,7 @@ namespace ZipRenderer
             {
                 throw new ConfigurationErrorsException("Missing <ZippedReportFormat> configuration entry in <DeviceInfo>");
             }
-            // The match is case-sensitive. Any other value, such as "excel", renders nothing and
-            // returns false without an error.
+            // The match is case-sensitive. Any other value, such as "excel", is a configuration error.
             switch (zippedReportFormat)
             {
                 case "EXCEL":
@@ -157,7 +156,7 @@ namespace ZipRenderer
                 case "PDF":
                     return RenderPDF(report, reportServerParameters, deviceInfo, clientCapabilities, evaluateHeaderFooterExpressions, createAndRegisterStream);
                 default:
-                    return false;
+                    throw new ConfigurationErrorsException("Invalid <ZippedReportFormat> configuration entry in <DeviceInfo>: " + zippedReportFormat);
             }
         }
         /// <summary>

@@ -21,6 +21,7 @@ namespace ReportViewer
     {
         readonly HttpListener listener = new HttpListener();
         readonly Task serving;
+        volatile bool disposed;
 
         ReportViewerHandler()
         {
@@ -36,6 +37,7 @@ namespace ReportViewer
 
         public void Dispose()
         {
+            disposed = true;
             listener.Close();
             serving.Wait();
         }
@@ -44,20 +46,21 @@ namespace ReportViewer
         {
             while (true)
             {
-                HttpListenerContext context;
+                // Closing the listener cuts off a wait for the next request, or a response the
+                // client has stopped reading.
                 try
                 {
-                    context = await listener.GetContextAsync();
+                    HttpListenerContext context = await listener.GetContextAsync();
+                    using (HttpListenerResponse response = context.Response)
+                    {
+                        (int status, byte[] body) = Export(context.Request);
+                        response.StatusCode = status;
+                        response.OutputStream.Write(body, 0, body.Length);
+                    }
                 }
-                catch (Exception) when (!listener.IsListening)
+                catch (Exception) when (disposed)
                 {
                     return;
-                }
-                using (HttpListenerResponse response = context.Response)
-                {
-                    (int status, byte[] body) = Export(context.Request);
-                    response.StatusCode = status;
-                    response.OutputStream.Write(body, 0, body.Length);
                 }
             }
         }

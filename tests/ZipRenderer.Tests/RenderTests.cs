@@ -102,10 +102,10 @@ namespace ZipRenderer.Tests
         }
 
         [Fact]
-        public void AMissingFormatThrowsAndAnUnknownOneRendersNothing()
+        public void AMissingOrUnknownFormatIsAConfigurationError()
         {
             Assert.Throws<ConfigurationErrorsException>(() => host.Render("Sales", new NameValueCollection()));
-            Assert.False(host.Render("Sales", new NameValueCollection(), "ZippedReportFormat", "excel"));
+            Assert.Throws<ConfigurationErrorsException>(() => host.Render("Sales", new NameValueCollection(), "ZippedReportFormat", "excel"));
             Assert.Empty(host.Registered);
         }
 

@@ -15,11 +15,12 @@ namespace ZipRenderer.Tests
         [Fact]
         public void TheHandlersExportIsZipped()
         {
+            const string name = "Sales R&D #1+2";
             using (ReportViewerHandler.Start())
-                Assert.False(host.Render("Sales Q1", session, "ZippedReportFormat", "CSV", "ZippedReportExtension", "csv"));
-            var entry = Assert.Single(host.Zip("Sales Q1"));
-            Assert.Equal("Sales Q1.csv", entry.FileName);
-            Assert.Equal("Report 'Sales Q1' rendered as CSV", Host.Read(entry));
+                Assert.False(host.Render(name, session, "ZippedReportFormat", "CSV", "ZippedReportExtension", "csv"));
+            var entry = Assert.Single(host.Zip(name));
+            Assert.Equal(name + ".csv", entry.FileName);
+            Assert.Equal("Report '" + name + "' rendered as CSV", Host.Read(entry));
         }
 
         [Fact]
