@@ -79,12 +79,12 @@ namespace ZipRenderer
 
         private bool RenderReportViewer(Report report, NameValueCollection reportServerParameters, NameValueCollection deviceInfo, NameValueCollection clientCapabilities, EvaluateHeaderFooterExpressions evaluateHeaderFooterExpressions, CreateAndRegisterStream createAndRegisterStream)
         {
-            String zippedReportFormat = (String)deviceInfo["ZippedReportFormat"];
+            String zippedReportFormat = deviceInfo["ZippedReportFormat"];
             if (zippedReportFormat == null)
             {
                 throw new ConfigurationErrorsException("Missing <ZippedReportFormat> configuration entry in <DeviceInfo>");
             }
-            String fileExtension = (String)deviceInfo["ZippedReportExtension"];
+            String fileExtension = deviceInfo["ZippedReportExtension"];
             // Report name, session id and format are URL-encoded, so characters such as '&' or
             // spaces in them can't change the query.
             String uri = "http://localhost/Reports/Reserved.ReportViewerWebControl.axd" + "?ReportSession=" + Uri.EscapeDataString(reportServerParameters["SessionID"]) + "&FileName=" + Uri.EscapeDataString(report.Name) + "&ControlId=" + Guid.Empty +
@@ -141,7 +141,7 @@ namespace ZipRenderer
 
         private bool RenderBuiltIn(Report report, NameValueCollection reportServerParameters, NameValueCollection deviceInfo, NameValueCollection clientCapabilities, EvaluateHeaderFooterExpressions evaluateHeaderFooterExpressions, CreateAndRegisterStream createAndRegisterStream)
         {
-            String zippedReportFormat = (String)deviceInfo["ZippedReportFormat"];
+            String zippedReportFormat = deviceInfo["ZippedReportFormat"];
             if (zippedReportFormat == null)
             {
                 throw new ConfigurationErrorsException("Missing <ZippedReportFormat> configuration entry in <DeviceInfo>");
