@@ -91,13 +91,13 @@ namespace ZipRenderer
             "&Culture=" + CultureInfo.CurrentCulture.LCID.ToString(CultureInfo.InvariantCulture) + "&UICulture=" + CultureInfo.CurrentUICulture.LCID.ToString(CultureInfo.InvariantCulture) + "&ReportStack=1" +
             "&OpType=Export" + "&ContentDisposition=OnlyHtmlInline" + "&Format=" + Uri.EscapeDataString(zippedReportFormat);
             byte[] buffer = new byte[32768];
-            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(uri);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             // Runs the export request under the process identity's default credentials.
-            r.Credentials = CredentialCache.DefaultCredentials;
-            HttpWebResponse w;
+            request.Credentials = CredentialCache.DefaultCredentials;
+            HttpWebResponse response;
             try
             {
-                w = (HttpWebResponse)r.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
             }
             catch (Exception e)
             {
@@ -105,7 +105,7 @@ namespace ZipRenderer
                 // reported as a configuration error.
                 throw new ConfigurationErrorsException("Internal error while processing the request. There may be a problem in configuration e.g. an invalid <ZippedReportFormat> entry.", e);
             }
-            using (Stream stream = w.GetResponseStream())
+            using (Stream stream = response.GetResponseStream())
             {
                 // The output stream is created only after a response arrives, so a failed request
                 // never registers an empty zip.
